@@ -122,10 +122,9 @@ namespace Rendario.DeployTools.DeployMaps.InstallScripts
                         {
                             // service is not installed. reinstall
                             LogHelper.Instance.Write($"{tfsLicensingFullName} already present but License Management Service is not installed. Reinstalling it.");
-                            // This run passes isUninstalling true, which only changes the log
-                            // text; its result is ignored, and success is judged by the registry
-                            // check that follows.
-                            ProgramHelper.RunInstall(tfsLicensingSetupPath, $"/zSilent", $"{tfsLicensingFullName} {tfsLicensingVersion}", LogHelper.Instance.Write, true, true, tfsLicensingTempDir);
+                            // Its result is ignored; success is judged by the registry check
+                            // that follows.
+                            ProgramHelper.RunInstall(tfsLicensingSetupPath, $"/zSilent", $"{tfsLicensingFullName} {tfsLicensingVersion}", LogHelper.Instance.Write, true, false, tfsLicensingTempDir);
 
                             // make sure version is in registry after install.
                             if (!RegistryHelper.IsRegistryKeyValueFound($"{registryUninstallPath}{tfsLicensingGuid}", "DisplayVersion", RegistryView.Registry32, LogHelper.Instance.Write, out existingLicensingVersion) &&
