@@ -48,7 +48,10 @@ namespace Rendario.DeployTools.DeployMaps.Tests
 
         protected static string GetMachineValue(string key, string name)
         {
-            return (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + key, name, null);
+            using (var registryKey = Registry.LocalMachine.OpenSubKey(key))
+            {
+                return (string)registryKey?.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
+            }
         }
 
         /// <summary>
