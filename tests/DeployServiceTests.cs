@@ -91,7 +91,7 @@ namespace Rendario.DeployTools.DeployMaps.Tests
             MapsInstall_Configure.ConfigureMaps(Folder, true, false, true, 3, true, true, LogPath, false, false);
 
             Assert.Equal("Offline,Tem,Sem", ReadMapsSetting(Folder, "MicroscopePlugins"));
-            Assert.Contains("Successfully reset file attribute for " + microscopeSettings, ReadLog("_MapsInstall_Configure"));
+            Assert.False(new FileInfo(microscopeSettings).IsReadOnly);
             Assert.False(File.Exists(Path.Combine(Folder, "App.config")));
         }
     }
