@@ -97,6 +97,7 @@ namespace Rendario.DeployTools.DeployMaps.Tests
         public void RunInstallSucceedsOnlyForExitCodeZero()
         {
             Assert.True(ProgramHelper.RunInstall(WriteScript(Path.Combine(Folder, "ok.exe"), "exit 0"), "", "Ok", text => { }));
+            Assert.True(ProgramHelper.RunInstall(Path.Combine(Folder, "ok.exe"), "", "Ok", text => { }, shellExecute: true));
             Assert.False(ProgramHelper.RunInstall(WriteScript(Path.Combine(Folder, "bad.exe"), "exit 3"), "", "Bad", text => { }));
             Assert.False(ProgramHelper.RunInstall(Path.Combine(Folder, "missing.exe"), "", "Missing", text => { }));
         }

@@ -8,9 +8,11 @@ namespace Rendario.DeployTools.DeployMaps.Helpers
     {
         public static LogHelper Instance = new LogHelper();
         private StreamWriter stream;
+        private readonly object streamLock = new object();
 
         public void Initialize(string logPath)
         {
+            Close();
             if (File.Exists(logPath))
             {
                 File.Delete(logPath);
@@ -21,7 +23,6 @@ namespace Rendario.DeployTools.DeployMaps.Helpers
                 Directory.CreateDirectory(Path.GetDirectoryName(logPath));
             }
 
-            Close();
             File.Create(logPath).Close();
             stream = File.AppendText(logPath);
 
@@ -30,12 +31,15 @@ namespace Rendario.DeployTools.DeployMaps.Helpers
 
         public void Close()
         {
-            if (stream != null)
+            lock (streamLock)
             {
-                Write("Log Closed.");
-                stream.Close();
+                if (stream != null)
+                {
+                    Write("Log Closed.");
+                    stream.Close();
+                }
+                stream = null;
             }
-            stream = null;
         }
 
         public void Trace(string message, LogSeverity severity)
@@ -70,13 +74,13 @@ namespace Rendario.DeployTools.DeployMaps.Helpers
 
         public void Write(string message, LogSeverity severity, Category category, string originator)
         {
-            if (stream == null)
+            lock (streamLock)
             {
-                throw new InvalidOperationException("Logger is not initialized.");
-            }
+                if (stream == null)
+                {
+                    throw new InvalidOperationException("Logger is not initialized.");
+                }
 
-            lock (stream)
-            {
                 stream.WriteLine(string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} ({1}) [{2}] {3}", DateTime.Now, GetCategoryDesciption(category), severity, message));
             }
         }

@@ -61,39 +61,44 @@ namespace Rendario.DeployTools.DeployMaps.Helpers
             // msiexec.exe are resolved by the system.
             if (!isFilePath || File.Exists(fileName))
             {
-                Process p = new Process();
-                var processInfo = new ProcessStartInfo
+                using (Process p = new Process())
                 {
-                    CreateNoWindow = false,
-                    UseShellExecute = shellExecute,
-                    FileName = fileName,
-                    Arguments = args,
-                    RedirectStandardInput = true,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true,
-                };
+                    var processInfo = new ProcessStartInfo
+                    {
+                        CreateNoWindow = false,
+                        UseShellExecute = shellExecute,
+                        FileName = fileName,
+                        Arguments = args,
+                        RedirectStandardInput = !shellExecute,
+                        RedirectStandardOutput = !shellExecute,
+                        RedirectStandardError = !shellExecute,
+                    };
 
-                if(workingDir != null)
-                {
-                    processInfo.WorkingDirectory = workingDir;
+                    if(workingDir != null)
+                    {
+                        processInfo.WorkingDirectory = workingDir;
+                    }
+
+                    p.StartInfo = processInfo;
+
+                    // The final callback for each stream carries null Data, so writeLog must accept
+                    // null.
+                    p.OutputDataReceived += (_, e) => { writeLog(e.Data); };
+                    p.ErrorDataReceived += (_, e) => { writeLog(e.Data); };
+
+                    writeLog(string.Format("Executing: {0} {1}", fileName, args));
+                    p.Start();
+                    if (!shellExecute)
+                    {
+                        p.BeginOutputReadLine();
+                        p.BeginErrorReadLine();
+                    }
+                    // The parameterless WaitForExit also waits for the redirected output to drain, so
+                    // every line is logged before the exit code is read.
+                    p.WaitForExit();
+
+                    return p.ExitCode;
                 }
-
-                p.StartInfo = processInfo;
-
-                // The final callback for each stream carries null Data, so writeLog must accept
-                // null.
-                p.OutputDataReceived += (_, e) => { writeLog(e.Data); };
-                p.ErrorDataReceived += (_, e) => { writeLog(e.Data); };
-
-                writeLog(string.Format("Executing: {0} {1}", fileName, args));
-                p.Start();
-                p.BeginOutputReadLine();
-                p.BeginErrorReadLine();
-                // The parameterless WaitForExit also waits for the redirected output to drain, so
-                // every line is logged before the exit code is read.
-                p.WaitForExit();
-
-                return p.ExitCode;
             }
             else
             {

@@ -65,9 +65,9 @@ namespace Rendario.DeployTools.DeployMaps.Helpers
             {
                 if (subKeyFolder != null)
                 {
-                    // The cast throws for non-string values such as DWORD; an empty string counts
-                    // as not found.
-                    value = (string)subKeyFolder.GetValue(name);
+                    // A value that is not a string, such as a DWORD, or is empty counts as not
+                    // found.
+                    value = subKeyFolder.GetValue(name) as string;
                     if (!String.IsNullOrEmpty(value))
                     {
                         writeLog("Found key " + key + @"\" + name);

@@ -11,6 +11,11 @@ namespace Rendario.DeployTools.DeployMaps.Helpers
     public static class ServiceHelper
     {
         /// <summary>
+        /// How long Start and Stop wait for the service to reach its new state.
+        /// </summary>
+        private static readonly TimeSpan serviceTimeout = TimeSpan.FromSeconds(30);
+
+        /// <summary>
         /// Service status.
         /// </summary>
         public enum ServiceStatus
@@ -45,9 +50,9 @@ namespace Rendario.DeployTools.DeployMaps.Helpers
                 try
                 {
                     serviceController.Start();
-                    // WaitForStatus has no timeout here, so a service that never reaches Running
-                    // blocks this call indefinitely.
-                    serviceController.WaitForStatus(ServiceControllerStatus.Running);
+                    // A service that does not reach Running in time, such as one that falls back to
+                    // Stopped, ends the wait with a timeout and is reported Stopped.
+                    serviceController.WaitForStatus(ServiceControllerStatus.Running, serviceTimeout);
                     writeLog(string.Format("{0} service status is now set to {1}.", serviceName, serviceController.Status.ToString()));
                     returnStatus = ServiceStatus.Started;
                 }
@@ -106,8 +111,8 @@ namespace Rendario.DeployTools.DeployMaps.Helpers
                 try
                 {
                     serviceController.Stop();
-                    // Has no timeout, so this blocks until the service reports Stopped.
-                    serviceController.WaitForStatus(ServiceControllerStatus.Stopped);
+                    // A service that does not reach Stopped in time ends the wait with a timeout.
+                    serviceController.WaitForStatus(ServiceControllerStatus.Stopped, serviceTimeout);
 
                     writeLog(string.Format("{0} service status is now set to {1}.", serviceName, serviceController.Status.ToString()));
                     returnStatus = ServiceStatus.Stopped;

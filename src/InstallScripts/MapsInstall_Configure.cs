@@ -67,10 +67,14 @@ namespace Rendario.DeployTools.DeployMaps.InstallScripts
                 // Wait for exit so that the registry importation is finished before making use of it.
                 externalProcess.WaitForExit();
             }
-            catch (Exception)
+            catch (Exception ex)
+            {
+                LogHelper.Instance.WriteException("Could not import the health monitoring parameters.", Category.Configuration, "MapsInstall_Configure.SetUpHealthMonitoringParameters", ex);
+                return;
+            }
+            finally
             {
                 externalProcess.Dispose();
-                return;
             }
         }
 

@@ -37,6 +37,7 @@ namespace System.ServiceProcess
 
         public static ServiceController[] GetServices()
         {
+            string[] names;
             using (var services = Registry.LocalMachine.OpenSubKey(servicesKey))
             {
                 if (services == null)
@@ -44,11 +45,11 @@ namespace System.ServiceProcess
                     return new ServiceController[0];
                 }
 
-                return services.GetValueNames()
-                    .Where(name => services.GetValue(name) is string)
-                    .Select(name => new ServiceController(name, ReadStatus(name)))
-                    .ToArray();
+                names = services.GetValueNames().Where(name => services.GetValue(name) is string).ToArray();
             }
+
+            // Read once the key above is closed: Mono shares one handle for a key's path.
+            return names.Select(name => new ServiceController(name, ReadStatus(name))).ToArray();
         }
 
         public void Start()
@@ -61,10 +62,16 @@ namespace System.ServiceProcess
             WriteStatus(ServiceControllerStatus.Stopped);
         }
 
-        public void WaitForStatus(ServiceControllerStatus desiredStatus)
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
         {
+            var stopwatch = Diagnostics.Stopwatch.StartNew();
             while (ReadStatus(ServiceName) != desiredStatus)
             {
+                if (stopwatch.Elapsed > timeout)
+                {
+                    throw new TimeoutException($"{ServiceName} did not reach {desiredStatus} in {timeout}.");
+                }
+
                 Thread.Sleep(250);
             }
 
