@@ -81,7 +81,7 @@ namespace Rendario.DeployTools.DeployMaps.Helpers
                     throw new InvalidOperationException("Logger is not initialized.");
                 }
 
-                stream.WriteLine(string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} ({1}) [{2}] {3}", DateTime.Now, GetCategoryDesciption(category), severity, message));
+                stream.WriteLine(string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} ({1}) [{2}] {3}", DateTime.Now, GetCategoryDescription(category), severity, message));
             }
         }
 
@@ -90,7 +90,7 @@ namespace Rendario.DeployTools.DeployMaps.Helpers
             Write(String.Format("{0} Exception: {1}", message, exceptionToHandle.ToString()), LogSeverity.Error, category, originator);
         }
 
-        private string GetCategoryDesciption(Category category)
+        private string GetCategoryDescription(Category category)
         {
             switch (category)
             {

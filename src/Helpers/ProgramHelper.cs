@@ -154,14 +154,14 @@ namespace Rendario.DeployTools.DeployMaps.Helpers
             writeLog(string.Format("Checking if {0} is installed.", productName));
             // The view in which the product was found is reused for the UninstallString lookups
             // below.
-            RegistryView RegView = RegistryView.Default;
+            RegistryView regView = RegistryView.Default;
             if (RegistryHelper.IsRegistryKeyValueFound(registryUninstallPath + productGuid, registryUninstallValueProduct, RegistryView.Registry32, LogHelper.Instance.Write, out string foundVersion))
             {
-                RegView = RegistryView.Registry32;
+                regView = RegistryView.Registry32;
             }
             else if (isRunning64Bits && RegistryHelper.IsRegistryKeyValueFound(registryUninstallPath + productGuid, registryUninstallValueProduct, RegistryView.Registry64, LogHelper.Instance.Write, out foundVersion))
             {
-                RegView = RegistryView.Registry64;
+                regView = RegistryView.Registry64;
             }
             else
             {
@@ -177,7 +177,7 @@ namespace Rendario.DeployTools.DeployMaps.Helpers
             bool runAsDriver = false;
 
             // A plain MSI uninstall is recognised only by "MsiExec.exe" in its exact case.
-            if (RegistryHelper.IsRegistryKeyValueFound(registryUninstallPath + productGuid, "UninstallString", RegView, writeLog, out string s) && s.Contains("MsiExec.exe"))
+            if (RegistryHelper.IsRegistryKeyValueFound(registryUninstallPath + productGuid, "UninstallString", regView, writeLog, out string uninstallString) && uninstallString.Contains("MsiExec.exe"))
             {
                 fileName = "msiexec.exe";
                 args = "/x " + productGuid + " /qb";
@@ -192,31 +192,31 @@ namespace Rendario.DeployTools.DeployMaps.Helpers
 
                 // Any leftover InstallShield_ uninstall entry is deleted after the MSI removal so
                 // the product is no longer listed.
-                if (RegistryHelper.IsRegistryKeyValueFound(registryUninstallPath + "InstallShield_" + productGuid, "UninstallString", RegView, writeLog, out string installShield))
+                if (RegistryHelper.IsRegistryKeyValueFound(registryUninstallPath + "InstallShield_" + productGuid, "UninstallString", regView, writeLog, out string installShield))
                 {
-                    RegistryHelper.DeleteSubKey(registryUninstallPath + "InstallShield_" + productGuid, RegView, writeLog);
+                    RegistryHelper.DeleteSubKey(registryUninstallPath + "InstallShield_" + productGuid, regView, writeLog);
                 }
             }
-            else if (RegistryHelper.IsRegistryKeyValueFound(registryUninstallPath + "InstallShield_" + productGuid, "UninstallString", RegView, writeLog, out s))
+            else if (RegistryHelper.IsRegistryKeyValueFound(registryUninstallPath + "InstallShield_" + productGuid, "UninstallString", regView, writeLog, out uninstallString))
             {
-                if (s.Contains(@"Driver\7"))
+                if (uninstallString.Contains(@"Driver\7"))
                 {
                     fileName = Path.Combine(programFilesDir, iDriver7);
                     // /M names the product GUID, /s runs silently, and /f1 points at the response
                     // file; the quotes allow spaces in issFilePath.
-                    args = "/M" + productGuid + " /s /f1\"" + issFilePath + "\""; ;
+                    args = "/M" + productGuid + " /s /f1\"" + issFilePath + "\"";
                     runAsDriver = true;
                 }
-                else if (s.Contains(@"Driver\8"))
+                else if (uninstallString.Contains(@"Driver\8"))
                 {
                     fileName = Path.Combine(programFilesDir, iDriver8);
-                    args = "/M" + productGuid + " /s /f1\"" + issFilePath + "\""; ;
+                    args = "/M" + productGuid + " /s /f1\"" + issFilePath + "\"";
                     runAsDriver = true;
                 }
-                else if (s.Contains(@"Driver\1050"))
+                else if (uninstallString.Contains(@"Driver\1050"))
                 {
                     fileName = Path.Combine(programFilesDir, iDriver1050);
-                    args = "/M" + productGuid + " /s /f1\"" + issFilePath + "\""; ;
+                    args = "/M" + productGuid + " /s /f1\"" + issFilePath + "\"";
                     runAsDriver = true;
                 }
                 else
@@ -261,7 +261,7 @@ namespace Rendario.DeployTools.DeployMaps.Helpers
             try
             {
                 LogHelper.Instance.Write("Checking if maps is running");
-                string selectQuery = $"SELECT ProcessId, ExecutablePath FROM Win32_Process";
+                string selectQuery = "SELECT ProcessId, ExecutablePath FROM Win32_Process";
                 using (var searcher = new ManagementObjectSearcher(selectQuery))
                 using (var results = searcher.Get())
                 {
