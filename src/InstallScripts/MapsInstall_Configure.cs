@@ -60,8 +60,7 @@ namespace Rendario.DeployTools.DeployMaps.InstallScripts
                 externalProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 externalProcess.StartInfo.CreateNoWindow = true;
                 externalProcess.StartInfo.UseShellExecute = false;
-                var arguments = $@"import ""{pathToRegFile}"" /reg:64";
-                externalProcess.StartInfo.Arguments = arguments;
+                externalProcess.StartInfo.Arguments = $@"import ""{pathToRegFile}"" /reg:64";
                 externalProcess.Start();
 
                 // Wait for exit so that the registry importation is finished before making use of it.
@@ -318,8 +317,8 @@ namespace Rendario.DeployTools.DeployMaps.InstallScripts
 
         private static void SetupMicroscopeSettings(string installDir)
         {
-            var MicroscopeSettings = Path.Combine(installDir, "Common.SAL.MicroscopeSettings.config");
-            RemoveFileReadOnly(MicroscopeSettings);
+            var microscopeSettingsFile = Path.Combine(installDir, "Common.SAL.MicroscopeSettings.config");
+            RemoveFileReadOnly(microscopeSettingsFile);
         }
 
         private static void SetupInstallationDirectory(string installDir, bool is64bitApp, bool isRunning64Bits, bool temPresent)

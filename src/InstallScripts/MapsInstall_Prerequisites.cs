@@ -124,7 +124,7 @@ namespace Rendario.DeployTools.DeployMaps.InstallScripts
                             LogHelper.Instance.Write($"{tfsLicensingFullName} already present but License Management Service is not installed. Reinstalling it.");
                             // Its result is ignored; success is judged by the registry check
                             // that follows.
-                            ProgramHelper.RunInstall(tfsLicensingSetupPath, $"/zSilent", $"{tfsLicensingFullName} {tfsLicensingVersion}", LogHelper.Instance.Write, true, false, tfsLicensingTempDir);
+                            ProgramHelper.RunInstall(tfsLicensingSetupPath, "/zSilent", $"{tfsLicensingFullName} {tfsLicensingVersion}", LogHelper.Instance.Write, true, false, tfsLicensingTempDir);
 
                             // make sure version is in registry after install.
                             if (!RegistryHelper.IsRegistryKeyValueFound($"{registryUninstallPath}{tfsLicensingGuid}", "DisplayVersion", RegistryView.Registry32, LogHelper.Instance.Write, out existingLicensingVersion) &&
@@ -132,7 +132,7 @@ namespace Rendario.DeployTools.DeployMaps.InstallScripts
                             {
                                 // Retried once if neither view has DisplayVersion; both views are
                                 // checked here regardless of bitness.
-                                ProgramHelper.RunInstall(tfsLicensingSetupPath, $"/zSilent", $"{tfsLicensingFullName} {tfsLicensingVersion}", LogHelper.Instance.Write, true, false, tfsLicensingTempDir);
+                                ProgramHelper.RunInstall(tfsLicensingSetupPath, "/zSilent", $"{tfsLicensingFullName} {tfsLicensingVersion}", LogHelper.Instance.Write, true, false, tfsLicensingTempDir);
                             }
                         }
                         else
@@ -171,7 +171,7 @@ namespace Rendario.DeployTools.DeployMaps.InstallScripts
 
             LogHelper.Instance.Write($"Installing {tfsLicensingFullName}. Please wait...");
             // A missing setup file gives -1 and lands here.
-            if (!ProgramHelper.RunInstall(tfsLicensingSetupPath, $"/zSilent", tfsLicensingFullName, LogHelper.Instance.Write, isUninstalling: false, workingDir: tfsLicensingTempDir))
+            if (!ProgramHelper.RunInstall(tfsLicensingSetupPath, "/zSilent", tfsLicensingFullName, LogHelper.Instance.Write, isUninstalling: false, workingDir: tfsLicensingTempDir))
             {
                 LogHelper.Instance.Write($"Unable to launch install for {tfsLicensingFullName}.");
                 return false;
@@ -224,17 +224,17 @@ namespace Rendario.DeployTools.DeployMaps.InstallScripts
                 string setupFileName = "AdbeRdr910_en_US.exe";
                 string setupFilePath = Path.Combine(tempDir, setupFileName);
 
-                if (!ProgramHelper.RunInstall(setupFilePath, $"/sPB", "Adobe Reader", LogHelper.Instance.Write))
+                if (!ProgramHelper.RunInstall(setupFilePath, "/sPB", "Adobe Reader", LogHelper.Instance.Write))
                 {
-                    LogHelper.Instance.Write($"Unable to launch install for Adobe Reader.");
+                    LogHelper.Instance.Write("Unable to launch install for Adobe Reader.");
                     return false;
                 }
 
                 if ((RegistryHelper.IsRegistryKeyValueFound(registryAppPaths, "", RegistryView.Registry32, LogHelper.Instance.Write, out adobeReaderFileName) && File.Exists(adobeReaderFileName))
                     || (isRunning64Bits && RegistryHelper.IsRegistryKeyValueFound(registryAppPaths, "", RegistryView.Registry64, LogHelper.Instance.Write, out adobeReaderFileName) && File.Exists(adobeReaderFileName)))
                 {
-                    FileVersionInfo versionInfoOld = FileVersionInfo.GetVersionInfo(adobeReaderFileName);
-                    LogHelper.Instance.Write(string.Format("Successfully installed Adobe Reader {0}.", versionInfoOld.ProductVersion));
+                    FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(adobeReaderFileName);
+                    LogHelper.Instance.Write(string.Format("Successfully installed Adobe Reader {0}.", versionInfo.ProductVersion));
 
                     //Adobe creates a desktop icon for all machines
                     string adobeReaderShortcutName = "Adobe Reader*.lnk";
@@ -263,15 +263,15 @@ namespace Rendario.DeployTools.DeployMaps.InstallScripts
         /// Installs a VC runtime only when its uninstall GUID has no DisplayVersion in the given
         /// view; the installer result is not checked.
         /// </summary>
-        private static void InstallVCRuntime(string supportDir, int versionNumber, string xGuid, string vcFilex64Name, string args, RegistryView registryView)
+        private static void InstallVCRuntime(string supportDir, int versionNumber, string runtimeGuid, string vcFileName, string args, RegistryView registryView)
         {
-            string registryVCKey = registryUninstallPath + xGuid;
+            string registryVCKey = registryUninstallPath + runtimeGuid;
             var arch = registryView == RegistryView.Registry64 ? "x64" : "x86"; 
             // The other view is not searched, so the view passed in must match the runtime's
             // architecture.
             if (!RegistryHelper.IsRegistryKeyValueFound(registryVCKey, "DisplayVersion", registryView, LogHelper.Instance.Write, out string ignoreVCVersion))
             {
-                ProgramHelper.RunInstall(Path.Combine(supportDir, vcFilex64Name), args, $"Microsoft VC Runtime {versionNumber} {arch}", LogHelper.Instance.Write);
+                ProgramHelper.RunInstall(Path.Combine(supportDir, vcFileName), args, $"Microsoft VC Runtime {versionNumber} {arch}", LogHelper.Instance.Write);
             }
             else
             {

@@ -30,8 +30,8 @@ namespace Rendario.DeployTools.DeployMaps.InstallScripts
 
                 // This looks for any process still running under the executable name after the
                 // stop, since stopping the service may not end it.
-                var p = Process.GetProcessesByName("Rendario.Applications.Perseus.DispatcherService");
-                foreach (var process in p)
+                var processes = Process.GetProcessesByName("Rendario.Applications.Perseus.DispatcherService");
+                foreach (var process in processes)
                 {
                     process.Kill();
                 }
