@@ -127,8 +127,8 @@ namespace Rendario.DeployTools.DeployMaps.InstallScripts
                             ProgramHelper.RunInstall(tfsLicensingSetupPath, "/zSilent", $"{tfsLicensingFullName} {tfsLicensingVersion}", LogHelper.Instance.Write, true, false, tfsLicensingTempDir);
 
                             // make sure version is in registry after install.
-                            if (!RegistryHelper.IsRegistryKeyValueFound($"{registryUninstallPath}{tfsLicensingGuid}", "DisplayVersion", RegistryView.Registry32, LogHelper.Instance.Write, out existingLicensingVersion) &&
-                                !RegistryHelper.IsRegistryKeyValueFound($"{registryUninstallPath}{tfsLicensingGuid}", "DisplayVersion", RegistryView.Registry64, LogHelper.Instance.Write, out existingLicensingVersion))
+                            if (!RegistryHelper.IsRegistryKeyValueFound(tfsLicensingRegistryUninstallPath, "DisplayVersion", RegistryView.Registry32, LogHelper.Instance.Write, out existingLicensingVersion) &&
+                                !RegistryHelper.IsRegistryKeyValueFound(tfsLicensingRegistryUninstallPath, "DisplayVersion", RegistryView.Registry64, LogHelper.Instance.Write, out existingLicensingVersion))
                             {
                                 // Retried once if neither view has DisplayVersion; both views are
                                 // checked here regardless of bitness.
